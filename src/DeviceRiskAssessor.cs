@@ -38,13 +38,14 @@ public static class DeviceRiskAssessor
         }
     }
 
-    private static void VerifySignature(string configFilePath)
+    private static void VerifySignature(string configFilePath, byte[] content)
     {
         using (PowerShell ps = PowerShell.Create())
         {
             ps.Runspace = Runspace;
             ps.AddCommand("Get-AuthenticodeSignature")
-                .AddParameter("FilePath", configFilePath);
+                .AddParameter("Content", content)
+                .AddParameter("SourcePathOrExtension", configFilePath);
             var results = ps.Invoke();
             if (results.Count != 1)
             {
@@ -101,12 +102,13 @@ public static class DeviceRiskAssessor
             lock (ms_configLoadedLock)
             {
                 ms_configLoaded = false;
-                VerifySignature(configFilePath);
+                byte[] content = System.IO.File.ReadAllBytes(configFilePath);
+                VerifySignature(configFilePath, content);
                 SetExecutionPolicy();
                 using (PowerShell ps = PowerShell.Create())
                 {
                     ps.Runspace = Runspace;
-                    ps.AddScript(System.IO.File.ReadAllText(configFilePath)).Invoke();
+                    ps.AddScript(new System.IO.StreamReader(new System.IO.MemoryStream(content)).ReadToEnd()).Invoke();
                 }
                 ms_configLoaded = true;
             }
@@ -163,7 +165,7 @@ public static class DeviceRiskAssessor
                     }
                     foreach (var kvp in attrs.OfType<System.Collections.DictionaryEntry>().OrderBy(kvp => kvp.Key))
                     {
-                        SetDeviceRiskAssessmentAttribute(kvp.Key.ToString(), kvp.Value.ToString());
+                        SetDeviceRiskAssessmentAttribute(kvp.Key.ToString(), Convert.ToString(kvp.Value));
                     }
                 }
             }

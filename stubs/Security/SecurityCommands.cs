@@ -29,12 +29,15 @@ namespace Microsoft.PowerShell.Commands
     public class GetAuthenticodeSignatureCommand : PSCmdlet
     {
         [Parameter(Mandatory = true)]
-        public string FilePath { get; set; }
+        public byte[] Content { get; set; }
+
+        [Parameter(Mandatory = true)]
+        public string SourcePathOrExtension { get; set; }
 
         protected override void ProcessRecord()
         {
-            string path = GetUnresolvedProviderPathFromPSPath(FilePath);
-            string[] parts = File.ReadAllText(path).Split(new[] { "# SIG # Begin signature block", "# SIG # End signature block" }, StringSplitOptions.None);
+            string path = SourcePathOrExtension;
+            string[] parts = new StreamReader(new MemoryStream(Content)).ReadToEnd().Split(new[] { "# SIG # Begin signature block", "# SIG # End signature block" }, StringSplitOptions.None);
             if (parts.Length != 3)
             {
                 WriteSignature(path, 0x800B0100u);
