@@ -86,8 +86,8 @@ public static class DeviceRiskAssessor
 
     private static void verifyAdminPermission()
     {
-        WindowsPrincipal pricipal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-        if (!pricipal.IsInRole(WindowsBuiltInRole.Administrator))
+        WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+        if (!principal.IsInRole(WindowsBuiltInRole.Administrator))
         {
             throw new ApplicationException("Process must have elevated/admin permission.");
         }
